@@ -38,7 +38,7 @@ namespace BetterTradeBook
             }
             catch (Exception e)
             {
-                harmony?.UnpatchSelf();
+                harmony?.UnpatchAll(harmony.Id);
                 TradeSaleCompatibility.Restore();
                 Logger.LogError("Better Trade Book could not initialize; no patch kept. " + e);
                 enabled = false;
@@ -62,7 +62,7 @@ namespace BetterTradeBook
         /// </summary>
         private void OnDestroy()
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             TradeSaleCompatibility.Restore();
         }
     }
