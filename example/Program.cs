@@ -36,6 +36,12 @@ foreach (string action in actions)
         case "cart": if (port.CartBox) port.Click(port.CartBox); break;
         case "hire": CargoStorageUI.instance.OpenUI(port.CartDude); PortScene.Frames(1); break;
         case "crouch": port.Crouch(); break;
+        case "unload":
+            UnityEngine.Object.Destroy(port.Plugin.gameObject);
+            PortScene.Frames(1);
+            var prefixes = HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(typeof(EconomyUI), "SellGood"))?.Prefixes;
+            Console.WriteLine("  SellGood prefixes: " + string.Join(", ", prefixes?.Select(p => p.owner) ?? new string[0]));
+            break;
         case "dinars": port.Book.SetCurrency(Currency.Dinars); PortScene.Frames(1); break;
         default: Console.WriteLine("unknown action: " + action); return 1;
     }

@@ -9,7 +9,7 @@ public class CargoCarrier : MonoBehaviour
     public List<ShipItem> cargo = new List<ShipItem>();
     public int portIndex;
     public Currency currency;
-    public int pricePerWeight = 3, storagePerDay = 2;
+    public int pricePerWeight = 1, storagePerDay = 2;
     public int GetTransportPrice(ShipItem item) => Mathf.CeilToInt(item.weight * pricePerWeight);
     /// <summary>A day's storage for each day started, the day of loading included.</summary>
     public int GetWithdrawPrice(int index) => (cargo[index].daysInStorage + 1) * storagePerDay;

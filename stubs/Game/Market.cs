@@ -94,12 +94,11 @@ public class IslandMarketWarehouseArea : MonoBehaviour
         if (market && index >= 0 && good.GetComponent<ShipItem>().sold)
             market.currentPlayerGoods[index] = Math.Max(0, market.currentPlayerGoods[index] + change);
     }
-    /// <summary>A good counts when it lies in the box (its pivot inside) and nobody holds it.</summary>
+    /// <summary>A good counts when nobody holds it and this area's market trades its kind.</summary>
     bool IsGoodValid(Good good)
     {
-        var box = GetComponent<BoxCollider>();
-        Vector3 p = box.transform.InverseTransformPoint(good.transform.position) - box.center;
-        return good && !good.GetComponent<ShipItem>().held &&
-            Mathf.Abs(p.x) <= box.size.x / 2 && Mathf.Abs(p.y) <= box.size.y / 2 && Mathf.Abs(p.z) <= box.size.z / 2;
+        var market = GetComponentInParent<IslandMarket>();
+        int index = PrefabsDirectory.ItemToGoodIndex(good.GetComponent<SaveablePrefab>().prefabIndex);
+        return good && market && !good.GetComponent<ShipItem>().held && index > 0 && index < market.goodValues.Length && market.goodValues[index] > 0;
     }
 }
