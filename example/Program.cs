@@ -39,8 +39,6 @@ foreach (string action in actions)
         case "unload":
             UnityEngine.Object.Destroy(port.Plugin.gameObject);
             PortScene.Frames(1);
-            var prefixes = HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(typeof(EconomyUI), "SellGood"))?.Prefixes;
-            Console.WriteLine("  SellGood prefixes: " + string.Join(", ", prefixes?.Select(p => p.owner) ?? new string[0]));
             break;
         case "dinars": port.Book.SetCurrency(Currency.Dinars); PortScene.Frames(1); break;
         default: Console.WriteLine("unknown action: " + action); return 1;
@@ -72,6 +70,11 @@ void Show(string action)
         }
         if (port.CartBox)
             Console.WriteLine("  cart row: " + string.Join(" | ", port.CartBox.transform.parent.GetComponentsInChildren<TextMesh>().Select(t => t.text)) + " — " + port.CartBox.description);
+    }
+    if (!port.Plugin)
+    {
+        var prefixes = HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(typeof(EconomyUI), "SellGood"))?.Prefixes;
+        Console.WriteLine("  plug-in unloaded; prefixes on SellGood: " + string.Join(", ", prefixes?.Select(p => p.owner) ?? new string[0]));
     }
     List<Good> here = port.WarehouseGoods();
     var placed = here.Where(g => !seen.Contains(g)).ToList();

@@ -12,8 +12,7 @@ public class BuyTests
         PortScene port = Opened();
         var before = port.WarehouseGoods();
         long cost = Prices(port, 1, 20, buy: true);
-        port.Hold(KeyCode.LeftShift);
-        port.Click(port.Button("buyButton"));
+        Trade(port, KeyCode.LeftShift, "buyButton");
 
         Assert.Equal(2000 - cost, PlayerGold.currency[0]);
         Assert.Equal(10, port.Market.currentSupply[1]);
@@ -63,8 +62,7 @@ public class BuyTests
         PortScene port = Opened((setting, value));
         int[] wallet = (int[])PlayerGold.currency.Clone();
         float supply = port.Market.currentSupply[1];
-        port.Hold(KeyCode.LeftShift);
-        port.Click(port.Button("buyButton"));
+        Trade(port, KeyCode.LeftShift, "buyButton");
         Assert.Equal(notice, Notices.Last());
         Assert.Equal(wallet, PlayerGold.currency);
         Assert.Equal(supply, port.Market.currentSupply[1]);
@@ -76,8 +74,7 @@ public class BuyTests
     {
         PortScene port = Opened(("goods", 0));
         port.Area.GetComponent<BoxCollider>().size = new Vector3(1.2f, 0.5f, 1.2f);
-        port.Hold(KeyCode.LeftShift);
-        port.Click(port.Button("buyButton"));
+        Trade(port, KeyCode.LeftShift, "buyButton");
         Assert.Equal("Not enough space for Bulk Trading. Please buy one by one", Notices.Last());
         Assert.Equal(2000, PlayerGold.currency[0]);
         Assert.Equal(30, port.Market.currentSupply[1]);

@@ -24,19 +24,19 @@ public class CartTests
         PortScene port = CartChosen();
         Assert.Equal("Use warehouse cargo for purchases and sales instead", port.CartBox.description);
         long cost = Prices(port, 1, 20, buy: true);
-        port.Hold(KeyCode.LeftShift);
-        port.Click(port.Button("buyButton"));
+        Trade(port, KeyCode.LeftShift, "buyButton");
         Assert.Equal(2000 - cost - 20 * 10, PlayerGold.currency[0]);
         Assert.Equal(20, port.Cart.cargo.Count);
         Assert.All(port.Cart.cargo, i => Assert.Equal(100, i.GetCurrentInventorySlot()));
         Assert.Equal(12, port.WarehouseGoods().Count);
         Assert.True(GameState.loadedCargoIntoCart);
         Assert.Equal("-200 CartHire", DayLogs.instance.dayLogs[0].entries.Last());
+        Assert.Equal("10\n20", Private<TextMesh>(port.Book, "textGoodAmounts").text);
+        Assert.Contains(port.Book.GetComponentsInChildren<TextMesh>(), t => t.text == "at market\nin hired cart");
 
         int wallet = PlayerGold.currency[0];
         long value = Prices(port, 1, 10, buy: false);
-        port.Hold(KeyCode.LeftControl);
-        port.Click(port.Button("sellButton"));
+        Trade(port, KeyCode.LeftControl, "sellButton");
         Assert.Equal(wallet + value - 10 * 20 - 10 * 2, PlayerGold.currency[0]);
         Assert.Equal(10, port.Cart.cargo.Count);
         Assert.Equal(12, port.WarehouseGoods().Count);
@@ -48,8 +48,7 @@ public class CartTests
     {
         PortScene port = CartChosen(("cartcurrency", 1));
         long cost = Prices(port, 1, 5, buy: true);
-        port.Hold(KeyCode.LeftAlt);
-        port.Click(port.Button("buyButton"));
+        Trade(port, KeyCode.LeftAlt, "buyButton");
         Assert.Equal(2000 - cost, PlayerGold.currency[0]);
         Assert.Equal(2000 - 5 * 10, PlayerGold.currency[1]);
     }
@@ -88,8 +87,7 @@ public class CartTests
     public void Cart_fees_that_overflow_or_exceed_the_cash_refuse_the_batch(int gold, int weight, string error)
     {
         PortScene port = CartChosen(("gold", gold), ("weight", weight));
-        port.Hold(KeyCode.LeftShift);
-        port.Click(port.Button("buyButton"));
+        Trade(port, KeyCode.LeftShift, "buyButton");
         Assert.Equal(error, Notices.Last());
         Assert.Equal(gold, PlayerGold.currency[0]);
         Assert.Empty(port.Cart.cargo);

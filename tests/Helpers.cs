@@ -43,6 +43,13 @@ static class Helpers
         return text.ToString();
     }
 
+    /// <summary>Holds the key, then clicks the book's button ("buyButton" or "sellButton") with it.</summary>
+    public static void Trade(PortScene port, UnityEngine.KeyCode key, string button)
+    {
+        port.Hold(key);
+        port.Click(port.Button(button));
+    }
+
     public static List<string> Notices => NotificationUi.instance.shown;
 
     public static T Private<T>(object o, string name) =>

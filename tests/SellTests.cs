@@ -13,8 +13,7 @@ public class SellTests
         PortScene port = Opened();
         var before = port.WarehouseGoods();
         long value = Prices(port, 1, 10, buy: false);
-        port.Hold(KeyCode.LeftControl);
-        port.Click(port.Button("sellButton"));
+        Trade(port, KeyCode.LeftControl, "sellButton");
 
         Assert.Equal(2000 + value, PlayerGold.currency[0]);
         Assert.Equal(40, port.Market.currentSupply[1]);
@@ -49,8 +48,7 @@ public class SellTests
     public void A_sale_that_cannot_run_whole_changes_nothing(int goods, int gold, string notice)
     {
         PortScene port = Opened(("goods", goods), ("gold", gold));
-        port.Hold(KeyCode.LeftControl);
-        port.Click(port.Button("sellButton"));
+        Trade(port, KeyCode.LeftControl, "sellButton");
         Assert.Equal(notice, Notices.Last());
         Assert.Equal(gold, PlayerGold.currency[0]);
         Assert.Equal(30, port.Market.currentSupply[1]);
@@ -62,10 +60,8 @@ public class SellTests
     public void Goods_bought_in_a_run_can_be_sold_in_the_same_run()
     {
         PortScene port = Opened(("goods", 0));
-        port.Hold(KeyCode.LeftShift);
-        port.Click(port.Button("buyButton"));
-        port.Hold(KeyCode.LeftShift);
-        port.Click(port.Button("sellButton"));
+        Trade(port, KeyCode.LeftShift, "buyButton");
+        Trade(port, KeyCode.LeftShift, "sellButton");
         Assert.Empty(port.WarehouseGoods());
         Assert.Equal(30, port.Market.currentSupply[1]);
         Assert.Equal(0, port.Market.currentPlayerGoods[1]);
