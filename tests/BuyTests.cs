@@ -52,6 +52,10 @@ public class BuyTests
         Assert.Equal(20, BulkTrade.Quantity(port.Button("sellButton")));
         GameState.inCursorMenu = false;
         Assert.Equal(1, BulkTrade.Quantity(port.Button("sellButton")));
+        Camera.main.transform.SetPositionAndRotation(port.Button("sellButton").transform.position + Vector3.up,
+            Quaternion.LookRotation(Vector3.down, Vector3.forward));
+        Assert.Equal(20, BulkTrade.Quantity(port.Button("sellButton")));
+        Assert.Equal(1, BulkTrade.Quantity(port.Button("buyButton")));
     }
 
     [Theory]
