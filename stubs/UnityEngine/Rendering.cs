@@ -52,9 +52,9 @@ namespace UnityEngine
     public sealed class MeshFilter : Component { public Mesh sharedMesh { get; set; } }
     public sealed class MeshRenderer : Component { public Material sharedMaterial { get; set; } }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { MiddleLeft, MiddleCenter, LowerLeft, LowerRight }
     public enum TextAlignment { Left, Center, Right }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Italic }
 
     public struct CharacterInfo { public int advance; }
 
@@ -85,7 +85,7 @@ namespace UnityEngine
         public FontStyle fontStyle { get; set; }
     }
 
-    public enum KeyCode { None, LeftControl, RightControl, LeftShift, RightShift, LeftAlt, RightAlt, C }
+    public enum KeyCode { None, LeftControl, RightControl, LeftShift, RightShift, LeftAlt, RightAlt }
 
     public static class Input
     {
