@@ -118,8 +118,10 @@ public sealed class PortScene
         return Plugin;
     }
 
-    public EconomyUIButton Button(string field) => (EconomyUIButton)typeof(EconomyUI)
-        .GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Book);
+    /// <summary>A private field of a game object, read as the scene that holds it would see it.</summary>
+    static T Field<T>(object owner, string name) => (T)owner.GetType()
+        .GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+    public EconomyUIButton Button(string field) => Field<EconomyUIButton>(Book, field);
     public GoPointerButton CartBox => Book.GetComponentsInChildren<BookButton>(true).FirstOrDefault();
 
     public void PointAt(GoPointerButton button) { Input.mousePosition = UiCamera.WorldToScreenPoint(button.transform.position); }
@@ -144,7 +146,6 @@ public sealed class PortScene
         Input.Hold(KeyCode.LeftControl, false);
     }
 
-    public List<Good> WarehouseGoods() => Physics.OverlapBox(Area.transform.TransformPoint(Area.GetComponent<BoxCollider>().center),
-            Area.GetComponent<BoxCollider>().size / 2, Area.transform.rotation, -1, QueryTriggerInteraction.Collide)
-        .Select(c => c.GetComponent<Good>()).Where(g => g).Distinct().ToList();
+    /// <summary>The goods the warehouse area holds, as the game keeps them.</summary>
+    public List<Good> WarehouseGoods() => new List<Good>(Field<List<Good>>(Area, "goodsInArea"));
 }
