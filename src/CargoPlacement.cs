@@ -114,7 +114,7 @@ namespace BetterTradeBook
                 RaycastHit[] hits = Physics.RaycastAll(start, Vector3.down, .12f, -1, QueryTriggerInteraction.Collide).Where(h => !Ignored(h.collider, own)).OrderBy(h => h.distance).ToArray();
                 if (hits.Length == 0) return false;
                 RaycastHit h = hits[0];
-                // Every probe must hit a surface within 1 degree or so of level (normal y 0.98),
+                // Every probe must hit a surface within about 11 degrees of level (normal y 0.98),
                 // within 25 mm of the intended base, and resting on non-moving cargo or on static
                 // geometry.
                 if (h.normal.y < .98f || Mathf.Abs(h.point.y - floor) > .025f || (Cargo(h.collider) ? !StableCargo(h.collider) : (bool)h.collider.attachedRigidbody)) return false;
