@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using BepInEx.Logging;
 
 namespace BetterTradeBook
 {

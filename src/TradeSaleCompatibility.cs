@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Reflection;
-using BepInEx;
 using HarmonyLib;
 
 namespace BetterTradeBook
