@@ -307,7 +307,7 @@ namespace BetterTradeBook
                     foreach (Good gd in bought) if (gd) gd.GetComponent<ShipItem>().DestroyItem();
                     if (Plugin.Log != null) Plugin.Log.LogWarning(e);
                     Notice.Show(e is CargoPlacement.NoRoom
-                        ? "Not enough space for Bulk Trading. Please buy one by one"
+                        ? CargoPlacement.NoRoom.Notice
                         : e.Message + "; no trade was charged.");
                     return;
                 }

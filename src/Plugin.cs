@@ -14,7 +14,7 @@ namespace BetterTradeBook
     /// </summary>
     [BepInPlugin(Guid, "Better Trade Book", Version)]
     [BepInIncompatibility("BriviLin.EconomyOverhaul")]
-    [BepInDependency("com.dizzy.sailwind.fixes", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(TradeSaleCompatibility.DizzyGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "BriviLin.BetterTradeBook";
