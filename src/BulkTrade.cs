@@ -211,14 +211,14 @@ namespace BetterTradeBook
                     if (!buy) foreach (Good piece in cargo)
                     {
                         ShipItem item = piece.GetComponent<ShipItem>();
-                        batch.SaleCartFee += CartDelivery.Fee(batch.Carrier, item, MaxBatch);
+                        batch.SaleCartFee += CartDelivery.Fee(batch.Carrier, item, 20);
                         int storage = batch.Carrier.GetWithdrawPrice(batch.Carrier.cargo.IndexOf(item));
                         // A negative withdraw price is treated as overflow and lands in the catch
                         // below.
                         if (storage < 0) throw new OverflowException("Storage fee exceeds wallet limit");
                         batch.StorageFee += storage;
                     }
-                    else batch.CartUnitFee = CartDelivery.Fee(batch.Carrier, prefab.GetComponent<ShipItem>(), MaxBatch / 2);
+                    else batch.CartUnitFee = CartDelivery.Fee(batch.Carrier, prefab, 10);
                     // Execute later casts CartCharge to int, so it must fit.
                     if (batch.CartCharge > int.MaxValue)
                         throw new OverflowException("Cart fee exceeds wallet limit");
