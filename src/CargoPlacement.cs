@@ -79,7 +79,9 @@ namespace BetterTradeBook
                 if (Mathf.Abs(local.x) > area.size.x * .5f || Mathf.Abs(local.y) > area.size.y * .5f || Mathf.Abs(local.z) > area.size.z * .5f) return false;
             }
             return true;
-        }        private static bool Cargo(Collider c) => c.GetComponentInParent<ShipItem>() || c.GetComponentInParent<ItemRigidbody>();
+        }
+
+        private static bool Cargo(Collider c) => c.GetComponentInParent<ShipItem>() || c.GetComponentInParent<ItemRigidbody>();
         /// <summary>
         /// Distance from the cargo's bottom to the first non-cargo surface below, within 30 m.
         /// Returns infinity when none is hit, and MaxStack then rejects the spot.
@@ -179,16 +181,16 @@ namespace BetterTradeBook
                         Vector3 normal = Vector3.Cross(p1 - p0, p2 - p0);
                         if (Mathf.Abs(normal.y) < .00001f) continue;
                         if (normal.y < 0) normal = -normal;
-                        // Subtracting two line equations rejects colinear centers.
+                        // Twice the triangle's area in the x/z projection: zero skips collinear samples.
                         float d = (p1.x - p0.x) * (p2.z - p0.z) - (p2.x - p0.x) * (p1.z - p0.z);
                         if (Mathf.Abs(d) < .000001f) continue;
                         // Barycentric weights of the footprint center, the local origin, in the
                         // triangle's x/z projection. Each must be at least 0.1, so the center lies
                         // well inside the triangle and the plane cannot tip over an edge.
-                        float winding = (p1.x * p2.z - p2.x * p1.z) / d;
-                        float wx = (p2.x * p0.z - p0.x * p2.z) / d;
-                        float wz = 1 - winding - wx;
-                        if (winding < .1f || wx < .1f || wz < .1f) continue;
+                        float w0 = (p1.x * p2.z - p2.x * p1.z) / d;
+                        float w1 = (p2.x * p0.z - p0.x * p2.z) / d;
+                        float w2 = 1 - w0 - w1;
+                        if (w0 < .1f || w1 < .1f || w2 < .1f) continue;
                         normal.Normalize();
                         bool fits = true;
                         foreach (Vector3 p in pts)
@@ -252,11 +254,11 @@ namespace BetterTradeBook
         /// </summary>
         internal static bool Place(IslandMarket market, List<Good> goods, out int found)
         {
-            Quaternion axis = Frame(market);
+            Quaternion frame = Frame(market);
             var remaining = new List<Good>(goods);
             found = 0;
 
-            Quaternion[] attempts = { axis, axis * Quaternion.Euler(0, 90, 0), axis * Quaternion.Euler(0, -90, 0) };
+            Quaternion[] attempts = { frame, frame * Quaternion.Euler(0, 90, 0), frame * Quaternion.Euler(0, -90, 0) };
             bool rough = RoughPorts.Contains(market.GetPortIndex());
             if (!rough)
             {
@@ -331,8 +333,8 @@ namespace BetterTradeBook
             for (int z = za; z <= zb; z++) for (int x = xa; x <= xb; x++)
             {
                 Vector3 local = new Vector3(x * sx, 0, z * sz);
-                Vector3 local0 = origin + rotation * local;
-                Vector3 start = new Vector3(local0.x, origin.y + .1f, local0.z);
+                Vector3 world = origin + rotation * local;
+                Vector3 start = new Vector3(world.x, origin.y + .1f, world.z);
                 float rayLength = Mathf.Max(4f, start.y - area.bounds.min.y + 1f);
                 foreach (RaycastHit h in Physics.RaycastAll(start, Vector3.down, rayLength, -1, QueryTriggerInteraction.Collide).OrderBy(h => h.distance))
                 {
@@ -340,7 +342,7 @@ namespace BetterTradeBook
                     // that is level enough.
                     if (!Ignored(h.collider, own) && !Cargo(h.collider) && !h.collider.attachedRigidbody && h.normal.y >= normal)
                     {
-                        raised.Add(new Candidate { Center = new Vector3(local0.x, h.point.y + Gap + half.y, local0.z) });
+                        raised.Add(new Candidate { Center = new Vector3(world.x, h.point.y + Gap + half.y, world.z) });
                         break;
                     }
                 }
@@ -349,7 +351,7 @@ namespace BetterTradeBook
                 // range.
                 foreach (RaycastHit h in Physics.RaycastAll(start, Vector3.down, area.bounds.size.y + .2f, -1, QueryTriggerInteraction.Collide))
                     if (!Ignored(h.collider, own) && StableCargo(h.collider) && h.normal.y > stacking)
-                        stacks.Add(new Candidate { Center = new Vector3(local0.x, h.point.y + Gap + half.y, local0.z), Stack = true });
+                        stacks.Add(new Candidate { Center = new Vector3(world.x, h.point.y + Gap + half.y, world.z), Stack = true });
             }
 
             raised = raised.OrderBy(c => (c.Center - origin).sqrMagnitude).ToList();
@@ -385,19 +387,19 @@ namespace BetterTradeBook
                         {
                             Vector3 local = new Vector3(Mathf.Lerp(left, right, xi / (float)xSteps), 0,
                                 Mathf.Lerp(back, forward, zi / (float)zSteps));
-                            Vector3 local0 = origin + rotation * local;
+                            Vector3 world = origin + rotation * local;
                             float raisedY = 0;
-                            bool hasRaised = raisedMap != null && raisedMap.Height(local0, out raisedY);
-                            Vector3 start = new Vector3(local0.x, origin.y + .1f, local0.z);
+                            bool hasRaised = raisedMap != null && raisedMap.Height(world, out raisedY);
+                            Vector3 start = new Vector3(world.x, origin.y + .1f, world.z);
                             float rayLength = Mathf.Max(4f, start.y - area.bounds.min.y + 1f);
                             foreach (RaycastHit hit in Physics.RaycastAll(start, Vector3.down, rayLength, -1, QueryTriggerInteraction.Collide).OrderBy(h => h.distance))
                                 if (!Ignored(hit.collider, own) && !Cargo(hit.collider) && !hit.collider.attachedRigidbody && hit.normal.y >= normal)
                                 { if (!hasRaised || hit.point.y > raisedY) raisedY = hit.point.y; hasRaised = true; break; }
-                            if (hasRaised) raised.Add(new Candidate { Center = new Vector3(local0.x, raisedY + Gap + half.y, local0.z) });
+                            if (hasRaised) raised.Add(new Candidate { Center = new Vector3(world.x, raisedY + Gap + half.y, world.z) });
                             start.y = area.bounds.max.y + .1f;
                             foreach (RaycastHit hit in Physics.RaycastAll(start, Vector3.down, area.bounds.size.y + .2f, -1, QueryTriggerInteraction.Collide))
                                 if (!Ignored(hit.collider, own) && StableCargo(hit.collider) && hit.normal.y > stacking)
-                                    stacks.Add(new Candidate { Center = new Vector3(local0.x, hit.point.y + Gap + half.y, local0.z), Stack = true });
+                                    stacks.Add(new Candidate { Center = new Vector3(world.x, hit.point.y + Gap + half.y, world.z), Stack = true });
                         }
                     raised = raised.OrderBy(c => (c.Center - origin).sqrMagnitude).ToList();
                     if (raised.Count == 0 && stacks.Count == 0) break;
@@ -409,10 +411,10 @@ namespace BetterTradeBook
                 Vector3 wanted = candidate.Center; Quaternion angle = rotation;
                 // MaxStack limits only stacked spots. Infinity turns the check off.
                 if (candidate.Stack && stackLimit < float.PositiveInfinity && AboveGround(wanted, half.y, own) > stackLimit) continue;
-                bool restCreated = true;
+                bool level = true;
                 // Supports created on top of cargo just placed skip Rest, because that cargo is
                 // not yet in the physics scene.
-                if (!candidate.ReservedSupport && !Rest(ref wanted, ref angle, half, own, rough, out restCreated)) continue;
+                if (!candidate.ReservedSupport && !Rest(ref wanted, ref angle, half, own, rough, out level)) continue;
                 Vector3 axisOffset = Extent(angle, rotation, probe.size);
                 // The lowest point of the tilted box must stay above the ocean surface height.
                 if (wanted.y - axisOffset.y - Gap < oceanY) continue;
@@ -436,7 +438,7 @@ namespace BetterTradeBook
                 placed.Add(wanted); angles.Add(angle);
                 if (placed.Count == goods.Count) break;
                 // Only a rule-checked new surface releases more supports.
-                if (restCreated) { stacks.Add(new Candidate { Center = wanted + Vector3.up * (probe.size.y + Gap), ReservedSupport = true, Stack = true }); cargoPassDone = false; }
+                if (level) { stacks.Add(new Candidate { Center = wanted + Vector3.up * (probe.size.y + Gap), ReservedSupport = true, Stack = true }); cargoPassDone = false; }
             }
             if (!partial && placed.Count < goods.Count) return placed.Count;
             // placed holds box centers, so the footprint center offset is removed, rotated, to get
@@ -484,12 +486,12 @@ namespace BetterTradeBook
                 int[] dx = { -1, 1, 0, 0 }, dz = { 0, 0, -1, 1 };
                 while (queue.Count > 0)
                 {
-                    Vector2Int cell2 = queue.Dequeue();
+                    Vector2Int current = queue.Dequeue();
                     for (int i = 0; i < 4; i++)
                     {
-                        int x = cell2.x + dx[i], z = cell2.y + dz[i];
+                        int x = current.x + dx[i], z = current.y + dz[i];
                         if (x < 0 || z < 0 || x >= columns || z >= rows ||
-                            !Surface(Point(x, z), heights[cell2.x, cell2.y], out float h)) continue;
+                            !Surface(Point(x, z), heights[current.x, current.y], out float h)) continue;
                         // A cell is requeued when a higher reachable surface is found. Rises of at
                         // least 1 cm are needed, which bounds the repeats.
                         if (float.IsNaN(heights[x, z]) || h > heights[x, z] + .01f)
