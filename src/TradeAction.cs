@@ -1,7 +1,7 @@
 namespace BetterTradeBook
 {
     /// <summary>
-    /// Internal by default; members take implicit values, Buy 0 and Sell 1.
+    /// The side of the trade book a batch runs on.
     /// </summary>
     enum TradeAction
     {
