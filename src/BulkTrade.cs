@@ -218,7 +218,7 @@ namespace BetterTradeBook
                         if (storage < 0) throw new OverflowException("Storage fee exceeds wallet limit");
                         batch.StorageFee += storage;
                     }
-                    else batch.CartUnitFee = CartDelivery.Fee(batch.Carrier, prefab, 10);
+                    else batch.CartUnitFee = CartDelivery.Fee(batch.Carrier, prefab);
                     // Execute later casts CartCharge to int, so it must fit.
                     if (batch.CartCharge > int.MaxValue)
                         throw new OverflowException("Cart fee exceeds wallet limit");

@@ -39,7 +39,7 @@ namespace BetterTradeBook
             {
                 // Everything is checked before anything moves, so a bad item leaves all goods
                 // where they were; fees must match the priced batch.
-                var item = good.GetComponent<ShipItem>(); if (!item.GetItemRigidbody() || !item.GetComponent<Collider>() || item is ShipItemCrate && item.amount <= 0 || Fee(carrier, item, 10) != batch.CartUnitFee) throw new InvalidOperationException("Cargo cannot be loaded into the cart");
+                var item = good.GetComponent<ShipItem>(); if (!item.GetItemRigidbody() || !item.GetComponent<Collider>() || item is ShipItemCrate && item.amount <= 0 || Fee(carrier, item) != batch.CartUnitFee) throw new InvalidOperationException("Cargo cannot be loaded into the cart");
             }
             foreach (var good in goods)
             {
